@@ -19,11 +19,11 @@ internal static class FactoryEmitter
 
     public static string EmitFactory(ImmutableArray<(ObjectModel? Object, UnionModel? Union)> models,
         ImmutableArray<AttributeFormatterTypeModel> attributeModels,
-        ImmutableArray<SurrogateModel> surrogateModels)
+        ImmutableArray<SurrogateTargetSite> surrogateModels)
     {
         // When several surrogates target the same type, the one whose surrogate type name sorts
         // first ordinally wins. It is the only one emitted and registered.
-        SurrogateModel[] orderedSurrogates = surrogateModels
+        SurrogateTargetSite[] orderedSurrogates = surrogateModels
             .GroupBy(m => m.TargetTypeName, StringComparer.Ordinal)
             .Select(group => group.OrderBy(m => m.SurrogateTypeName, StringComparer.Ordinal).First())
             .OrderBy(m => m.TargetTypeName, StringComparer.Ordinal)
@@ -230,7 +230,7 @@ internal static class FactoryEmitter
                         writer.Line("SourceGeneratedFormatterFactory.Instance.Register<" + model.FullTypeName + ">(GeneratedMessagePackFormatterFactory.Instance);");
                     }
 
-                    foreach (SurrogateModel model in orderedSurrogates)
+                    foreach (SurrogateTargetSite model in orderedSurrogates)
                     {
                         writer.Line("SourceGeneratedFormatterFactory.Instance.Register<" + model.TargetTypeName + ">(GeneratedMessagePackFormatterFactory.Instance);");
                     }

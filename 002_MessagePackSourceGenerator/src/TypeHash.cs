@@ -24,7 +24,7 @@ if (type is INamedTypeSymbol named)
 uint hash = OfName(named.MetadataName);
 // Only constructed generics mix in arguments, matching IsConstructedGenericType. An unbound
 // definition hashes its name alone, such as "List`1".
-if (!SymbolEqualityComparer.Default.Equals(named, named.OriginalDefinition))
+if (!named.IsUnboundGenericType && !SymbolEqualityComparer.Default.Equals(named, named.OriginalDefinition))
 {
 MixTypeArguments(named, ref hash);
 }
