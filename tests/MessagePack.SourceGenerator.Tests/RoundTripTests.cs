@@ -44,9 +44,14 @@ public class RoundTripTests
     {
         Assert.Null(RoundTrip<Shape?>(null));
 
-        // tag 7 with the payload [1, "x"], which is skipped whole
-        byte[] unknown = [0x92, 0x07, 0x92, 0x01, 0xa1, 0x78];
-        Assert.Null(MessagePackSerializer.Deserialize<Shape>(unknown));
+        // tag 7 with the payload [1, "x"], skipped whole so that the reader stops on the 5 after it
+        byte[] unknown = [0x92, 0x07, 0x92, 0x01, 0xa1, 0x78, 0x05];
+        var buffer = new ArrayReadBuffer(unknown);
+        var state = default(DeserializeState);
+        Shape? shape = new Circle();
+        MessagePackFormatterResolver.Default.GetFormatter<ArrayWriteBuffer, ArrayReadBuffer, Shape?>().Deserialize(ref buffer, ref state, ref shape);
+        Assert.Null(shape);
+        Assert.Equal(5, buffer.ReadInt32());
         Assert.Null(MessagePackSerializer.Deserialize<IntOrString>(unknown).Value);
     }
 
