@@ -41,8 +41,9 @@ internal static class ModelParser
             caseTypes.Add(type);
         }
 
-        // A case of a generic root may derive from another construction of it (an int case of
-        // Result<T>): the emitter casts such cases through object and checks them at run time.
+        // Cases that derive from the root make a class hierarchy. A case of a generic root may
+        // derive from one construction of it (Ok : Result<int>): the emitter casts such cases
+        // through object and checks them at run time.
         bool pattern = !caseTypes.All(c => c.AllInterfaces.Concat(BaseTypes(c)).Any(t => Same(t.OriginalDefinition, root.OriginalDefinition)));
         INamedTypeSymbol? provider = pattern && !Members(root, "Value").Any()
             ? root.AllInterfaces.FirstOrDefault(static i => i.GetMembers("Value").Any())
