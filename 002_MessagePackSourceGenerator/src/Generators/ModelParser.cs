@@ -107,7 +107,7 @@ internal static class ModelParser
                 continue;
             }
 
-            if (constructible && contract is not null && surrogate.AllInterfaces.Any(i => Same(i, contract.Construct(target))))
+            if (constructible && contract is not null && surrogate.AllInterfaces.Contains(contract.Construct(target), SymbolEqualityComparer.Default))
             {
                 sites.Add(new(Name(target), TypeHash.Of(target), Name(surrogate), At(attribute)));
             }
