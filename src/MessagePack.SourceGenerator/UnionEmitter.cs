@@ -16,7 +16,7 @@ string valueType = model.IsStructRoot ? model.FullTypeName : model.FullTypeName 
 
 // For generic non-pattern unions, the emitted casts go through object, because the compiler may
 // see no conversion between the generic root and a case type.
-bool autoWired = !model.IsPatternUnion && model.TypeParameterList.Length > 0;
+bool castsThroughObject = !model.IsPatternUnion && model.TypeParameterList.Length > 0;
 writer.FileHeader();
 writer.Line();
 using (writer.Block("namespace MessagePack.Generated"))
@@ -159,7 +159,7 @@ using (writer.Block($"{conditionKeyword} (runtimeType == typeof({unionCase.TypeN
 {
 writer.Line("buffer.WriteArrayHeader(2);");
 writer.Line($"buffer.WriteInt32({Tag(unionCase)});");
-writer.Line(autoWired
+writer.Line(castsThroughObject
 ? $"{unionCase.FieldName}.Serialize(ref buffer, ref state, ({unionCase.TypeName})(object){target});"
 : $"{unionCase.FieldName}.Serialize(ref buffer, ref state, ({unionCase.TypeName}){target});");
 }
@@ -218,7 +218,7 @@ writer.Line(unionCase.IsValueType
 ? $"var v = value is {unionCase.TypeName} existing ? existing : default;"
 : $"var v = value is {unionCase.TypeName} existing && existing.GetType() == typeof({unionCase.TypeName}) ? existing : null;");
 writer.Line($"{unionCase.FieldName}.Deserialize(ref buffer, ref state, ref v);");
-if (autoWired)
+if (castsThroughObject)
 {
 if (!unionCase.IsValueType)
 {
