@@ -12,7 +12,7 @@ public sealed record UnionModel(
 	string FormatterName,
 	bool IsPatternUnion,
 	bool IsStructRoot,
-	string ProviderInterface,
+	string? ProviderInterface,
 	bool UseNonBoxing,
 	string TypeParameterList,
 	EquatableArray<string> WhereClauses,

@@ -62,7 +62,7 @@ internal static class ModelParser
             formatterName,
             pattern,
             root.IsValueType,
-            provider is null ? null! : Name(provider),
+            provider is null ? null : Name(provider),
             nonBoxing,
             string.Join(", ", parameters.Select(static p => p.Name)),
             new(parameters.Select(WhereClause).OfType<string>().ToArray()),
