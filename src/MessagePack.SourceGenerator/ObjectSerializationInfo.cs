@@ -61,7 +61,7 @@ public sealed record RequiredDefaultModel(string Name, string Expression);
 ///  But close enough that <see langword="typeof"/> will be accepted (contains open type keywords).
 /// </param>
 /// <param name="ClosedTypeName">This contains at least one closed generic inside.</param>
-/// <param name="TypeHash">A deterministic Crc32 for this type.</param>
+/// <param name="TypeHash">TypeHash.Of for this type (FNV-1a based), which the factory buckets by.</param>
 /// <param name="TypeArguments">Type arguments that can be used to compose generic arguments we're unaware of.</param>
 /// <param name="OpenFormatterName">
 ///   A global-qualified type name of an open-generic formatter type, if available
