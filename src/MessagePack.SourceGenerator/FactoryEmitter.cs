@@ -307,7 +307,7 @@ internal static class FactoryEmitter
         {
             writer.Line("// the types are split into buckets by a hash of the type, so that a lookup touches the");
             writer.Line("// formatters of one bucket instead of every formatter of the assembly");
-            writer.Line("var bucket = (int)(MessagePackTypeHash(type) % (uint)MessagePackBucketCount);");
+            writer.Line($"var bucket = (int)({TypeHash.RuntimeMethodName}(type) % (uint)MessagePackBucketCount);");
             writer.Line("var formatter = MessagePackCreateFormatterInBucket<TWriteBuffer, TReadBuffer>(bucket, type);");
             writer.Line("if (formatter != null) return formatter;");
             writer.Line("// not in its bucket: a type this factory does not serve, which the other buckets confirm");

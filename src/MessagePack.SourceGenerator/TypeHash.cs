@@ -75,7 +75,7 @@ public static void EmitRuntimeMethod(CodeWriter writer)
 {
 writer.Line("// the bucket key of a type: FNV-1a over Type.Name, then the generic arguments and the array");
 writer.Line("// shape. The generator computed the same value for every type the buckets hold.");
-writer.Line("static uint MessagePackTypeHash(global::System.Type type)");
+writer.Line($"static uint {RuntimeMethodName}(global::System.Type type)");
 using (writer.OpenScope())
 {
 writer.Line("unchecked");
@@ -84,7 +84,7 @@ using (writer.OpenScope())
 writer.Line("if (type.IsArray)");
 using (writer.OpenScope())
 {
-writer.Line("return MessagePackTypeHash(type.GetElementType()!) * 31u + (uint)type.GetArrayRank();");
+writer.Line($"return {RuntimeMethodName}(type.GetElementType()!) * 31u + (uint)type.GetArrayRank();");
 }
 
 writer.Line("var name = type.Name;");
@@ -102,7 +102,7 @@ writer.Line("var arguments = type.GetGenericArguments();");
 writer.Line("for (int i = 0; i < arguments.Length; i++)");
 using (writer.OpenScope())
 {
-writer.Line("hash = hash * 31u + MessagePackTypeHash(arguments[i]);");
+writer.Line($"hash = hash * 31u + {RuntimeMethodName}(arguments[i]);");
 }
 }
 
