@@ -19,7 +19,7 @@ internal static class LanguageGate
     private static (int MinVersion, string? Configured) Evaluate(ParseOptions options) =>
         options is not CSharpParseOptions csharp
             ? default
-            : csharp.PreprocessorSymbolNames.Contains("NET9_0_OR_GREATER") ? Below(csharp, 1300) : Below(csharp, 900);
+            : csharp.PreprocessorSymbolNames.Contains("NET9_0_OR_GREATER") ? Below(csharp, (int)LanguageVersion.CSharp13) : Below(csharp, (int)LanguageVersion.CSharp9);
 
     /// <summary>
     /// Compares against the LanguageVersion enum's numeric value, where C# 9 is 900 and C# 13 is
@@ -37,7 +37,7 @@ internal static class LanguageGate
         // Deliberately a separate provider from the one driving generation: routing one set of models through two
         // outputs, gated or not, risked tricking Roslyn's caching into dropping the gate on a cached run.
         var gate = Create(context)
-            .Select(static (gate, _) => gate.MinVersion == 900 ? gate : default);
+            .Select(static (gate, _) => gate.MinVersion == (int)LanguageVersion.CSharp9 ? gate : default);
         context.RegisterSourceOutput(models.Collect().Combine(gate), static (spc, pair) =>
         {
             // This gives one warning per compilation, and none when there are no models to
@@ -54,8 +54,8 @@ internal static class LanguageGate
     public static Diagnostic Diagnostic((int MinVersion, string? Configured) gate)
     {
         // 900 shows as "9.0"; other floors show as the major number, so 1300 gives "13".
-        var required = gate.MinVersion == 900 ? "9.0" : (gate.MinVersion / 100).ToString(CultureInfo.InvariantCulture);
-        var why = gate.MinVersion == 900
+        var required = gate.MinVersion == (int)LanguageVersion.CSharp9 ? "9.0" : (gate.MinVersion / 100).ToString(CultureInfo.InvariantCulture);
+        var why = gate.MinVersion == (int)LanguageVersion.CSharp9
             ? "generated formatters register through [ModuleInitializer]"
             : "generated formatters on .NET 9+ declare `allows ref struct` buffer parameters";
         return new DiagnosticInfo(
