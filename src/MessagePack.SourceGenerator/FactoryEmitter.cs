@@ -106,10 +106,7 @@ internal static class FactoryEmitter
             // No access modifier makes the constructor private, so Instance is the only instance.
             // The scope is opened and closed at once to emit an empty body.
             writer.Line("GeneratedMessagePackFormatterFactory()");
-
-            {
-                using var ctorScope = writer.OpenScope();
-            }
+            writer.OpenScope().Dispose();
 
             writer.Line();
 
