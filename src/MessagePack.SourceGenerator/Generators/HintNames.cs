@@ -14,8 +14,8 @@ internal static class HintNames
     public static IncrementalValueProvider<EquatableArray<string>> CaseTwins(IncrementalValuesProvider<string> names)
     {
         return names.Collect().Select(
-            static (b, _) => new EquatableArray<string>(
-                b.Where(static n => n is not null)
+            static (collected, _) => new EquatableArray<string>(
+                collected.Where(static n => n is not null)
                     .Distinct(StringComparer.Ordinal)
                     .GroupBy(static n => n, StringComparer.OrdinalIgnoreCase)
                     .Where(static g => g.Count() > 1)
